@@ -130,6 +130,7 @@ namespace ComService
         }
         public void Disconnect()
         {
+            lock (_locker)
             if (_serialPort.IsOpen)
             {
                 // The timer is stopped before the port closes so no poll runs on a closed port.
@@ -148,6 +149,9 @@ namespace ComService
         #region OnTimerElapsed
         private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
+            // The poll, restart included, runs under the lock, so that Sleep and Disconnect, which
+            // stop the timer under it too, are not undone by a poll that was running.
+            lock (_locker)
             try
             {
                 // System.Timers fires on pool threads, so the timer is stopped while a poll runs
@@ -161,13 +165,13 @@ namespace ComService
                     ScanTime += DateTime.Now - _lastScanTime;
 
                 RefreshValues();
-                OnValuesRefreshed();
             }
             finally
             {
                 _timer.Start();
             }
 
+            OnValuesRefreshed();
             _lastScanTime = DateTime.Now;
         }
         #endregion
@@ -279,6 +283,7 @@ namespace ComService
                 SleepCommand[10] = (byte)(crc & 0xFF);
                 lock (_locker)
                 {
+                    _timer.Stop();
                     byte[] responseData = new byte[16];
 
                     Write(SleepCommand);
