@@ -6,7 +6,7 @@ namespace HPCalculators.WinForms;
 /// </summary>
 public sealed class MainForm : Form
 {
-    private static readonly string[] Keys =
+    private static readonly string[] KeyLabels =
     [
         "ENTER", "CHS", "CLx", "÷",
         "7", "8", "9", "x",
@@ -34,7 +34,7 @@ public sealed class MainForm : Form
         ClientSize = new Size(240, 330);
 
         var keypad = new FlowLayoutPanel { Dock = DockStyle.Fill };
-        foreach (var key in Keys)
+        foreach (var key in KeyLabels)
         {
             var button = new Button { Text = key, Size = new Size(52, 40) };
             button.Click += (_, _) => Press(key);
