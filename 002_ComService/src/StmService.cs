@@ -152,23 +152,28 @@ namespace ComService
             // The poll, restart included, runs under the lock, so that Sleep and Disconnect, which
             // stop the timer under it too, are not undone by a poll that was running.
             lock (_locker)
-            try
             {
-                // System.Timers fires on pool threads, so the timer is stopped while a poll runs
-                // to keep ticks from overlapping. The finally block restarts it even when the read
-                // throws.
-                _timer.Stop();
+                // A tick that was raised before Sleep or Disconnect stopped the timer, and then
+                // waited here for them, neither polls nor starts the timer again.
+                if (!_timer.Enabled) return;
+                try
+                {
+                    // System.Timers fires on pool threads, so the timer is stopped while a poll runs
+                    // to keep ticks from overlapping. The finally block restarts it even when the read
+                    // throws.
+                    _timer.Stop();
 
-                // ScanTime adds up the time between polls only while Online. Disconnect resets it
-                // to zero.
-                if (ConnectionState == ConnectionStates.Online)
-                    ScanTime += DateTime.Now - _lastScanTime;
+                    // ScanTime adds up the time between polls only while Online. Disconnect resets it
+                    // to zero.
+                    if (ConnectionState == ConnectionStates.Online)
+                        ScanTime += DateTime.Now - _lastScanTime;
 
-                RefreshValues();
-            }
-            finally
-            {
-                _timer.Start();
+                    RefreshValues();
+                }
+                finally
+                {
+                    _timer.Start();
+                }
             }
 
             OnValuesRefreshed();
