@@ -462,8 +462,8 @@ namespace ComService
                 // bytes 0 to 11.
                 ushort crc = (ushort)(message[messagelength - 2] << 8 | message[messagelength - 1]);
 
-                if (crc == GetCRC(message, messagelength - 2)) return (uint)(1);
-                else return (uint)(0);
+                if (crc == GetCRC(message, messagelength - 2)) return 1;
+                else return 0;
 
             }
             else return 0;
