@@ -260,8 +260,6 @@ namespace ComService
 
                            if (GetResponse(ref responseData) == 1)
                            {
-
-                               uint x = 1;
                            }
                            else
                            {
@@ -297,8 +295,6 @@ namespace ComService
 
                     if (GetResponse(ref responseData) == 1)
                     {
-
-                        uint x = 1;
                     }
                     else
                     {
@@ -333,8 +329,6 @@ namespace ComService
 
                         if (GetResponse(ref responseData) == 1)
                         {
-
-                            uint x = 1;
                         }
                         else
                         {
@@ -381,8 +375,6 @@ namespace ComService
 
                         if (GetResponse(ref responseData) == 1)
                         {
-
-                            uint x = 1;
                         }
                         else
                         {
